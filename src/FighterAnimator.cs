@@ -126,9 +126,9 @@ public partial class FighterAnimator : Node
             Fighter.CombatState.Stunned => Stun,
             Fighter.CombatState.Kicking => Kick,
             Fighter.CombatState.WindingUp or Fighter.CombatState.Attacking =>
-                f.AttackDirection == Direction.Up ? AttackUp : AttackDown,
+                f.AttackDirection == Fighter.Direction.Up ? AttackUp : AttackDown,
             Fighter.CombatState.Blocking =>
-                f.BlockDirection == Direction.Up ? BlockUp : BlockDown,
+                f.BlockDirection == Fighter.Direction.Up ? BlockUp : BlockDown,
             _ => f.IsMovingPlanar ? Run : Idle,
         };
     }
