@@ -1,0 +1,7 @@
+namespace GodotSteam
+{
+    public static class SteamStandin
+    {
+        public static void Register() { }
+    }
+}
