@@ -37,6 +37,7 @@ namespace Sword
             string[] lines = File.ReadAllLines(Path.Combine(dir, "project.godot"));
             var settings = ReadSettings(lines);
             ProjectSettings.AppName = settings["application/config/name"].Trim('"');
+            Directory.CreateDirectory(ProjectSettings.GlobalizePath("user://"));
 
             Scenes.Register();
             Input.Reset();
