@@ -87,11 +87,9 @@ public partial class Fighter : CharacterBody3D
     public bool IsAttackActive =>
         State == CombatState.Attacking && _phaseTimer >= WindupSeconds && _phaseTimer < WindupSeconds + ActiveSeconds;
     /// <summary>
-    /// The kick reuses the sword's wind-up and active timings, so with defaults it lands from 0.7
-    /// to 0.85 s, after its own 0.55 s lock ends; a kick can end before its active window opens.
+    /// The kick reaches for its whole lock (KickSelfLockSeconds); it connects once per kick.
     /// </summary>
-    public bool IsKickActive =>
-        State == CombatState.Kicking && _phaseTimer >= WindupSeconds && _phaseTimer < WindupSeconds + ActiveSeconds;
+    public bool IsKickActive => State == CombatState.Kicking;
     public float AttackStateDuration => WindupSeconds + ActiveSeconds + RecoverSeconds; // nominal, 1x playback
     public float AttackPhaseSeconds => _phaseTimer;                                     // strike-playback phase head
     /// <summary>

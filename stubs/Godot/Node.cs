@@ -213,6 +213,7 @@ namespace Godot
         public SceneTree()
         {
             Current = this;
+            Area3D.InTree.Clear();
             Root = new Window { Name = "root", Size = new Vector2I(1152, 648) };
             Root.EnterAsRoot(this);
         }

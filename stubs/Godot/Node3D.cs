@@ -133,7 +133,7 @@ namespace Godot
     /// <summary>Overlaps are between the spheres of the areas' CollisionShape3D children.</summary>
     public partial class Area3D : CollisionObject3D
     {
-        private static readonly List<Area3D> InTree = new();
+        internal static readonly List<Area3D> InTree = new();
         public bool Monitoring { get; set; } = true;
         public bool Monitorable { get; set; } = true;
 

@@ -68,7 +68,7 @@ namespace Sword
 
         /// <summary>A fighter: the capsule, its Appearance, hitboxes reaching AttackRange and
         /// KickRange in front, the hurtbox, the animator, and for a player the camera.</summary>
-        static Fighter Fighter(Fighter f, string name)
+        internal static Fighter Fighter(Fighter f, string name)
         {
             f.Name = name;
             With(f,
