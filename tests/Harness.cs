@@ -18,9 +18,16 @@ public sealed class Game
 
     Game(string[] args)
     {
+        CloseNetwork();
         Console.SetOut(Out);
         Console.SetError(Out);
         Tree = Standin.Boot(args);
+    }
+
+    /// <summary>Ends the previous game's session, so its port is free again.</summary>
+    public static void CloseNetwork()
+    {
+        if (SceneTree.Current != null) SceneTree.Current.Multiplayer.MultiplayerPeer = null;
     }
 
     /// <summary>A first start with an empty user:// folder.</summary>
