@@ -42,6 +42,8 @@ namespace Sword
             Scenes.Register();
             Input.Reset();
             ReadInputMap(lines);
+            Engine.Singletons.Clear();
+            ClassDB.Extensions.Clear();
             if (steam) GodotSteam.SteamStandin.Register();
 
             var tree = new SceneTree();

@@ -16,6 +16,9 @@ public sealed class Game
     public readonly StringWriter Out = new();
     public static string UserDir;
 
+    // Every start here fetches entitlements; this points the backend at a closed port on this machine.
+    static Game() => Environment.SetEnvironmentVariable("SWORD_BACKEND_URL", "http://127.0.0.1:9");
+
     Game(string[] args)
     {
         CloseNetwork();

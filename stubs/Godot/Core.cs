@@ -317,7 +317,7 @@ namespace Godot
 
     public static class Engine
     {
-        private static readonly Dictionary<string, GodotObject> Singletons = new();
+        internal static readonly Dictionary<string, GodotObject> Singletons = new();
         public static void RegisterSingleton(StringName name, GodotObject instance) => Singletons[name] = instance;
         public static bool HasSingleton(StringName name) => Singletons.ContainsKey(name);
         public static GodotObject GetSingleton(StringName name) => Singletons.TryGetValue(name, out var o) ? o : null;
