@@ -11,12 +11,19 @@ namespace Sword
 		private readonly Dictionary<string, Button> _bindButtons = new();
 		private string _waitingAction;
 		private Button _waitingButton;
+		private OptionButton _skin;
+		// Kept parallel to the skin items, so an item index is also an index here.
+		private readonly List<SkinDef> _owned = new();
 
 		public override void _Ready()
 		{
 			BuildUi();
 			RefreshLabels();
+			// Ownership can change after the menu is built (a backend fetch), so the skin list follows it.
+			EntitlementService.Changed += RefreshSkins;
 		}
+
+		public override void _ExitTree() => EntitlementService.Changed -= RefreshSkins;
 
 		private void BuildUi()
 		{
@@ -104,7 +111,7 @@ namespace Sword
 			vbox.AddChild(back);
 		}
 
-		private static void BuildCharacterRows(VBoxContainer vbox)
+		private void BuildCharacterRows(VBoxContainer vbox)
 		{
 			// Gender.
 			var genRow = new HBoxContainer();
@@ -126,26 +133,31 @@ namespace Sword
 			// Skin — owned cosmetics only.
 			var skinRow = new HBoxContainer();
 			skinRow.AddChild(new Label { Text = "Skin", CustomMinimumSize = new Vector2(170, 0) });
-			var skin = new OptionButton { CustomMinimumSize = new Vector2(190, 0) };
-			// Kept parallel to the option items, so an item index is also an index here.
-			var owned = new List<SkinDef>();
-			foreach (var s in SkinCatalog.All)
-			{
-				if (!EntitlementService.Owns(s.Id)) continue;
-				skin.AddItem(s.DisplayName);
-				owned.Add(s);
-			}
-			var cur = owned.FindIndex(d => d.Id == GameSettings.Instance.EffectiveSkinId);
-			// If the current skin is not owned, the first owned skin is shown but not saved until
-			// the player picks one.
-			skin.Select(cur >= 0 ? cur : 0);
+			var skin = _skin = new OptionButton { CustomMinimumSize = new Vector2(190, 0) };
+			RefreshSkins();
 			skin.ItemSelected += (long index) =>
 			{
-				GameSettings.Instance.SetSkin(owned[(int)index].Id);
+				GameSettings.Instance.SetSkin(_owned[(int)index].Id);
 				GameSettings.Instance.Save();
 			};
 			skinRow.AddChild(skin);
 			vbox.AddChild(skinRow);
+		}
+
+		private void RefreshSkins()
+		{
+			_skin.Clear();
+			_owned.Clear();
+			foreach (var s in SkinCatalog.All)
+			{
+				if (!EntitlementService.Owns(s.Id)) continue;
+				_skin.AddItem(s.DisplayName);
+				_owned.Add(s);
+			}
+			var cur = _owned.FindIndex(d => d.Id == GameSettings.Instance.EffectiveSkinId);
+			// If the current skin is not owned, the first owned skin is shown but not saved until
+			// the player picks one.
+			_skin.Select(cur >= 0 ? cur : 0);
 		}
 
 		public override void _Input(InputEvent @event)

@@ -50,9 +50,9 @@ public class BrowserTests
     static ulong OthersLobby(string name, string map)
     {
         var other = new GodotSteam.Steam();
+        var before = Directory.GetFiles(GodotSteam.SteamStandin.Dir);
         other.createLobby(2, 8);
-        ulong id = ulong.Parse(Path.GetFileNameWithoutExtension(Directory.GetFiles(GodotSteam.SteamStandin.Dir, "lobby-*.json")
-            .OrderBy(File.GetLastWriteTimeUtc).Last()).Substring(6));
+        ulong id = ulong.Parse(Path.GetFileNameWithoutExtension(Directory.GetFiles(GodotSteam.SteamStandin.Dir).Except(before).Single()).Substring(6));
         other.setLobbyData(id, "name", name);
         other.setLobbyData(id, "map", map);
         return id;

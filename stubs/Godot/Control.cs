@@ -101,6 +101,7 @@ namespace Godot
             Text = Selected >= 0 ? _items[Selected].Label : "";
         }
 
+        public void Clear() { _items.Clear(); Select(-1); }
         public int GetItemId(int idx) => _items[idx].Id;
         public string GetItemText(int idx) => _items[idx].Label;
 
