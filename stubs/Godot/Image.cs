@@ -1,6 +1,6 @@
 // Stand-in for Godot's images and the renderer. Image is a real RGBA buffer; SavePng and SaveJpg
 // hand on to StbImageWriteSharp. The renderer is a stand-in: a viewport's texture is a blank image
-// of the viewport's size, and RenderingServer raises FramePostDraw once a frame.
+// of the viewport's size (the clear colour), and RenderingServer raises FramePostDraw once a frame.
 using System;
 using System.IO;
 
@@ -164,8 +164,13 @@ namespace Godot
     {
         private readonly Viewport _viewport;
         internal ViewportTexture(Viewport viewport) { _viewport = viewport; }
-        public override Image GetImage() =>
-            Image.CreateEmpty(_viewport.Size.X, _viewport.Size.Y, false, Image.Format.Rgb8);
+        /// <summary>What an empty frame shows: Godot's default clear colour.</summary>
+        public override Image GetImage()
+        {
+            var image = Image.CreateEmpty(_viewport.Size.X, _viewport.Size.Y, false, Image.Format.Rgb8);
+            image.Fill(new Color(0.3f, 0.3f, 0.3f));
+            return image;
+        }
     }
 
     public static class RenderingServer

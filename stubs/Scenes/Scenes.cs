@@ -49,7 +49,6 @@ namespace Sword
             new Node3D { Name = "World" }, new Node3D { Name = "Players" }, Hud(), new PauseMenu { Name = "PauseMenu" });
 
         static Node World(string name) => With(new Node3D { Name = name },
-            new MeshInstance3D { Name = "Floor", Mesh = new BoxMesh { Size = new Vector3(40, 0.2f, 40) }, Position = new Vector3(0, -0.1f, 0) },
             Place(new Marker3D { Name = "Spawn0" }, new Vector3(0, 0, 2.5f), 0f),
             Place(new Marker3D { Name = "Spawn1" }, new Vector3(0, 0, -2.5f), 180f));
 
