@@ -38,25 +38,36 @@ public class MatchTests
     [Fact]
     public async Task HostAndClientPlayOneMatchAndAHitIsRelayedToItsOwner()
     {
-        var host = Play("--host", "wait 8;get /root/NetArena/Players/1 Health;screen");
+        var host = Play("--host", "wait 9;screen;get /root/NetArena/Players/1 Health;wait 4;screen");
         await Task.Delay(1500);
         string client = await Play("--join 127.0.0.1",
-            "wait 2;screen;key W down;wait 0.55;key W up;wait 0.3;mouse left down;wait 0.3;mouse left up;wait 1.5;get /root/NetArena/Players/1 Health");
+            "wait 2;screen;key W down;wait 0.55;key W up;wait 0.3;mouse left down;wait 0.3;mouse left up;wait 1.5;get /root/NetArena/Players/1 Health;wait 3");
         string hostOut = await host;
-        Assert.Contains("CharacterBody3D 1 (0, 0, 2.5)", hostOut);
+        string[] screens = hostOut.Split("--- screen ---");
+        Assert.Contains("CharacterBody3D 1 (0, 0, 2.5)", screens[1]);
+        // The host sees the client's fighter where the client walked it.
+        Assert.Contains(screens[1].Split('\n'), l => l.StartsWith("CharacterBody3D") && !l.StartsWith("CharacterBody3D 1 ") && l.EndsWith("0.708)"));
         Assert.Contains("/root/NetArena/Players/1 Health = 66", hostOut);
         string[] clientFighters = client.Split('\n').Where(l => l.StartsWith("CharacterBody3D")).ToArray();
         Assert.Contains("CharacterBody3D 1 (0, 0, 2.5)", clientFighters);
         Assert.Contains(clientFighters, l => l.EndsWith("(0, 0, -2.5)") && !l.StartsWith("CharacterBody3D 1 "));
         Assert.Contains("/root/NetArena/Players/1 Health = 66", client);
         // The client left: the host removed its fighter.
-        Assert.Single(hostOut.Split("--- screen ---").Last().Split('\n'), l => l.StartsWith("CharacterBody3D"));
+        Assert.Single(screens.Last().Split('\n'), l => l.StartsWith("CharacterBody3D"));
     }
 
     [Fact]
-    public async Task JoiningWhereNobodyHostsEndsAtTheMainMenu()
+    public async Task LeavingOrFailingToJoinEndsAtTheMainMenu()
     {
-        string client = await Play("--join 127.0.0.1", "wait 1;screen");
+        var host = Play("--host", "wait 4;key Escape;click Return to Main Menu;wait 1");
+        await Task.Delay(1500);
+        string client = await Play("--join 127.0.0.1", "wait 1.5;screen;wait 3;screen");
+        await host;
+        string[] screens = client.Split("--- screen ---");
+        Assert.Contains("CharacterBody3D 1 ", screens[1]);
+        Assert.Contains("Button \"Singleplayer\"", screens[2]);
+
+        client = await Play("--join 127.0.0.1", "wait 1;screen");
         Assert.Contains("Connection failed.", client);
         Assert.Contains("Button \"Singleplayer\"", client);
     }
