@@ -174,7 +174,6 @@ namespace Godot
         private TreeItem _root;
         private TreeItem _selected;
         public event Action ItemActivated;
-        public event Action ItemSelected;
         public int Columns { get; set; } = 1;
         public bool ColumnTitlesVisible { get; set; }
         public bool HideRoot { get; set; }
@@ -200,7 +199,6 @@ namespace Godot
             var row = Rows().FirstOrDefault(r => r.GetText(0) == text);
             if (row == null) return false;
             _selected = row;
-            ItemSelected?.Invoke();
             return true;
         }
 

@@ -53,9 +53,8 @@ namespace Godot
     {
         public enum Type
         {
-            Nil = 0, Bool = 1, Int = 2, Float = 3, String = 4, Vector2 = 5, Vector2I = 6, Rect2I = 8,
-            Vector3 = 9, Transform3D = 18, Color = 20, StringName = 21, NodePath = 22, Object = 24,
-            Callable = 25, Dictionary = 27, Array = 28, PackedByteArray = 29, PackedStringArray = 34,
+            Nil = 0, Bool = 1, Int = 2, Float = 3, String = 4, Vector2 = 5, Vector3 = 9, StringName = 21,
+            Object = 24, Callable = 25, Dictionary = 27, Array = 28, PackedByteArray = 29, PackedStringArray = 34,
         }
 
         internal readonly object Obj;
@@ -76,9 +75,8 @@ namespace Godot
         public Type VariantType => Obj switch
         {
             null => Type.Nil, bool => Type.Bool, long => Type.Int, double => Type.Float, string => Type.String,
-            Vector2 => Type.Vector2, Vector2I => Type.Vector2I, Rect2I => Type.Rect2I, Vector3 => Type.Vector3,
-            Transform3D => Type.Transform3D, Color => Type.Color, StringName => Type.StringName,
-            NodePath => Type.NodePath, GodotObject => Type.Object, Callable => Type.Callable,
+            Vector2 => Type.Vector2, Vector3 => Type.Vector3, StringName => Type.StringName,
+            GodotObject => Type.Object, Callable => Type.Callable,
             Collections.Dictionary => Type.Dictionary, Collections.Array => Type.Array,
             byte[] => Type.PackedByteArray, string[] => Type.PackedStringArray, _ => Type.Object,
         };
@@ -120,12 +118,9 @@ namespace Godot
         public static implicit operator Variant(double v) => new(v);
         public static implicit operator Variant(string v) => new(v);
         public static implicit operator Variant(StringName v) => new(v);
-        public static implicit operator Variant(NodePath v) => new(v);
         public static implicit operator Variant(GodotObject v) => new(v);
         public static implicit operator Variant(Vector2 v) => new(v);
-        public static implicit operator Variant(Vector2I v) => new(v);
         public static implicit operator Variant(Vector3 v) => new(v);
-        public static implicit operator Variant(Color v) => new(v);
         public static implicit operator Variant(Callable v) => new(v);
         public static implicit operator Variant(Collections.Array v) => new(v);
         public static implicit operator Variant(Collections.Dictionary v) => new(v);
@@ -176,7 +171,6 @@ namespace Godot
         public static bool IsInstanceValid(GodotObject o) => o != null && !o.Freed;
         public void SetMeta(StringName name, Variant value) => _meta[name] = value;
         public bool HasMeta(StringName name) => _meta.ContainsKey(name);
-        public Variant GetMeta(StringName name, Variant @default = default) => _meta.TryGetValue(name, out var v) ? v : @default;
 
         public Error Connect(StringName signal, Callable callable, uint flags = 0)
         {

@@ -28,7 +28,6 @@ namespace Godot
 
         public int GetWidth() => _width;
         public int GetHeight() => _height;
-        public Format GetFormat() => _format;
 
         public Color GetPixel(int x, int y)
         {

@@ -19,7 +19,6 @@ public static class Mathf
     public static float DegToRad(float deg) => deg * Pi / 180f;
     public static float RadToDeg(float rad) => rad * 180f / Pi;
     public static float LinearToDb(float linear) => MathF.Log(linear) * 8.6858896380650365530225783783321f;
-    public static float Lerp(float from, float to, float t) => from + (to - from) * t;
     public static float LerpAngle(float from, float to, float t)
     {
         float diff = (to - from) % (2f * Pi);
@@ -68,7 +67,6 @@ public struct Vector3
     public static Vector3 One => new(1, 1, 1);
     public static Vector3 Up => new(0, 1, 0);
     public static Vector3 Back => new(0, 0, 1);
-    public static Vector3 Forward => new(0, 0, -1);
     public float Length() => MathF.Sqrt(LengthSquared());
     public float LengthSquared() => X * X + Y * Y + Z * Z;
     public Vector3 Normalized() { float l = Length(); return l == 0 ? this : this / l; }

@@ -22,7 +22,6 @@ namespace Godot
         public MultiplayerApi.RpcMode Mode { get; }
         public bool CallLocal { get; init; }
         public MultiplayerPeer.TransferModeEnum TransferMode { get; init; } = MultiplayerPeer.TransferModeEnum.Reliable;
-        public int TransferChannel { get; init; }
     }
 
     public partial class MultiplayerApi : RefCounted
@@ -103,7 +102,6 @@ namespace Godot
     public partial class MultiplayerPeer : RefCounted
     {
         public enum TransferModeEnum { Unreliable, UnreliableOrdered, Reliable }
-        public enum ConnectionStatus { Disconnected, Connecting, Connected }
 
         private enum Msg : byte { Welcome, PeerUp, PeerDown, Rpc }
 
@@ -124,8 +122,6 @@ namespace Godot
         internal bool IsServerPeer { get; private set; }
         internal int UniqueId { get; private set; }
         internal bool Connected => IsServerPeer || (_server != null && UniqueId != 0);
-        public ConnectionStatus GetConnectionStatus() =>
-            _closed ? ConnectionStatus.Disconnected : Connected ? ConnectionStatus.Connected : ConnectionStatus.Connecting;
 
         /// <summary>Listens on the port (0 picks a free one) and returns the port, or -1.</summary>
         internal int Listen(int port)

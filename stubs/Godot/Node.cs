@@ -355,7 +355,6 @@ namespace Godot
     public partial class InputEvent : Resource
     {
         public bool Pressed { get; set; }
-        public bool IsPressed() => Pressed;
 
         public bool IsActionPressed(StringName action, bool allowEcho = false, bool exactMatch = false) =>
             Pressed && (allowEcho || !(this is InputEventKey { Echo: true })) && InputMap.EventIsAction(this, action);

@@ -165,7 +165,6 @@ namespace Godot
             return _bones.Count - 1;
         }
 
-        public int GetBoneCount() => _bones.Count;
         public int FindBone(string name) => _bones.FindIndex(b => b.Name == name);
 
         public Transform3D GetBoneGlobalRest(int boneIdx)
@@ -224,7 +223,6 @@ namespace Godot
         }
 
         public void Pause() => _playing = false;
-        public void Stop(bool keepState = false) { _playing = false; CurrentAnimationPosition = 0; }
 
         public void Seek(double seconds, bool update = false, bool updateOnly = false) =>
             CurrentAnimationPosition = seconds;
@@ -274,8 +272,6 @@ namespace Godot
             _elapsed = fromPosition;
             Playing = Stream != null;
         }
-
-        public void Stop() => Playing = false;
 
         internal override void EngineProcess(double delta)
         {
