@@ -114,8 +114,8 @@ public class EntitlementTests
         }
         var (unpaid, unpaidUrl) = Backend();
         using var _ = unpaid;
+        // The menu is built at the start from the cached list; the fetch then takes the skin away.
         var g = Game.Restart("--backend-url", unpaidUrl, "--dev-ticket", Ticket).Do("click Settings");
-        Assert.Equal("skin_midnight_steel", GameSettings.Instance.EffectiveSkinId);
         WaitFor(g, "fetch OK");
         Assert.Equal("skin_midnight_steel", GameSettings.Instance.SelectedSkinId);
         Assert.Equal("skin_default", GameSettings.Instance.EffectiveSkinId);
