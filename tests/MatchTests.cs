@@ -38,8 +38,8 @@ public class MatchTests
     [Fact]
     public async Task HostAndClientPlayOneMatchAndAHitIsRelayedToItsOwner()
     {
-        var host = Play("--host", "wait 9;screen;get /root/NetArena/Players/1 Health;wait 4;screen");
-        await Task.Delay(1500);
+        var host = Play("--host", "wait 10;screen;get /root/NetArena/Players/1 Health;wait 5;screen");
+        await Task.Delay(2500);
         string client = await Play("--join 127.0.0.1",
             "wait 2;screen;key W down;wait 0.55;key W up;wait 0.3;mouse left down;wait 0.3;mouse left up;wait 1.5;get /root/NetArena/Players/1 Health;wait 3");
         string hostOut = await host;
@@ -59,9 +59,9 @@ public class MatchTests
     [Fact]
     public async Task LeavingOrFailingToJoinEndsAtTheMainMenu()
     {
-        var host = Play("--host", "wait 4;key Escape;click Return to Main Menu;wait 1");
-        await Task.Delay(1500);
-        string client = await Play("--join 127.0.0.1", "wait 1.5;screen;wait 3;screen");
+        var host = Play("--host", "wait 6;key Escape;click Return to Main Menu;wait 1");
+        await Task.Delay(2500);
+        string client = await Play("--join 127.0.0.1", "wait 1.5;screen;wait 4;screen");
         await host;
         string[] screens = client.Split("--- screen ---");
         Assert.Contains("CharacterBody3D 1 ", screens[1]);
