@@ -22,6 +22,13 @@ public partial class Character : Node3D
 
     public override void _Ready()
     {
+        // The single-player arena's Player wears the look picked in Settings; online, NetArena
+        // hands each peer's look over before the add.
+        if (GetParent() is PlayerController && GetParent().GetParent() is Arena && GameSettings.Instance != null)
+        {
+            SelectedGender = GameSettings.Instance.SelectedGender;
+            SkinId = GameSettings.Instance.EffectiveSkinId;
+        }
         PackedScene scene = SelectedGender == Gender.Female ? FemaleModel : MaleModel;
         if (scene == null)
             return;

@@ -131,6 +131,17 @@ public class DuelTests
     }
 
     [Fact]
+    public void ThePlayersKnightWearsTheLookPickedInSettingsAndTheBotTheDefault()
+    {
+        var g = Game.Fresh().Do("click Settings", "select Female", "click Back", "click Singleplayer");
+        var lines = g.Out.ToString().Split('\n');
+        Assert.Single(lines, l => l.Contains("armour parts (female knight)"));
+        Assert.Single(lines, l => l.Contains("armour parts (male knight)"));
+        Assert.Equal(Character.Gender.Female, g.Scene<Character>("Player/Appearance").SelectedGender);
+        Assert.Equal(Character.Gender.Male, g.Scene<Character>("Bot/Appearance").SelectedGender);
+    }
+
+    [Fact]
     public void SkinsPaintTheArmourAndSwordButNotExemptParts()
     {
         var (g, _, bot) = Arena("--no-bot");
