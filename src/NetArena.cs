@@ -152,8 +152,9 @@ namespace Sword
             if (_resetting) return;
             _resetting = true;
             // Only the server arms the timer; _resetting drops defeats reported during the
-            // countdown, so two beaten fighters give one reset.
-            GetTree().CreateTimer(RoundResetSeconds).Timeout += () => Rpc(MethodName.ResetRound);
+            // countdown, so two beaten fighters give one reset. An arena left before it fires is
+            // not reset.
+            GetTree().CreateTimer(RoundResetSeconds).Timeout += () => { if (IsInstanceValid(this)) Rpc(MethodName.ResetRound); };
         }
 
         [Rpc(MultiplayerApi.RpcMode.Authority, CallLocal = true)]

@@ -141,7 +141,8 @@ public partial class NetworkManager : Node
             RpcId(Multiplayer.GetRemoteSenderId(), MethodName.ReceiveMatchInfo, CurrentMap);
     }
 
-    [Rpc(MultiplayerApi.RpcMode.AnyPeer)]
+    // Only the host (the manager's authority) may answer.
+    [Rpc(MultiplayerApi.RpcMode.Authority)]
     private void ReceiveMatchInfo(string map)
     {
         CurrentMap = map;
@@ -180,9 +181,11 @@ public partial class NetworkManager : Node
     [Rpc(MultiplayerApi.RpcMode.AnyPeer, CallLocal = false)]
     private void ReceiveHitRelay(long victimPeer, long attackerPeer, int dir)
     {
-        if (Arena?.FighterFor(victimPeer) is Fighter fighter && fighter.IsMultiplayerAuthority())
+        if (Arena?.FighterFor(victimPeer) is Fighter fighter && fighter.IsMultiplayerAuthority()
+            && Multiplayer.GetRemoteSenderId() == attackerPeer)
         {
-            // Only the peer with authority over the victim resolves its incoming hit.
+            // Only the peer with authority over the victim resolves its incoming hit, and only
+            // when the attacker's own peer sent it.
             fighter.ResolveIncomingHit((Fighter.Direction)dir, Arena.FighterFor(attackerPeer));
         }
     }

@@ -84,7 +84,7 @@ public class MatchRuleTests
         _g.Tree.Multiplayer.Receive(sender, path, method, args);
 
     [Fact]
-    public void OnlyAFightersOwnerUpdatesOrSettlesIt()
+    public void OnlyAFightersOwnerUpdatesOrSettlesItAndOnlyTheHostNamesTheMap()
     {
         From(Client, "/root/NetArena", "ClientReady", 1, "skin_default");
         var theirs = Arena.FighterFor(Client);
@@ -98,8 +98,13 @@ public class MatchRuleTests
         From(Client, "/root/NetworkManager", "ReceiveHitRelay", (long)Client, 1L, 0);
         From(Client, "/root/NetworkManager", "ReceiveKickRelay", (long)Client);
         Assert.Equal(10f, theirs.Health);
+        From(7, "/root/NetworkManager", "ReceiveHitRelay", 1L, (long)Client, 0);
+        Assert.Equal(100f, Arena.FighterFor(1).Health);
         From(Client, "/root/NetworkManager", "ReceiveHitRelay", 1L, (long)Client, 0);
         Assert.Equal(66f, Arena.FighterFor(1).Health);
+
+        From(Client, "/root/NetworkManager", "ReceiveMatchInfo", "Castle");
+        Assert.Equal("Plains", NetworkManager.Instance.CurrentMap);
     }
 
     [Fact]
