@@ -78,7 +78,7 @@ public partial class FighterAnimator : Node
                 _anim.Pause();
                 _current = want;
             }
-            var len = (float)_anim.GetAnimation(want).Length;
+            var len = _anim.GetAnimation(want).Length;
             var fullSec = _fighter.AttackStateDuration;
             // Seek position is the attack's elapsed fraction times clip length, e.g. 0.2 s into a
             // 0.4 s window on a 1.2 s clip seeks to 0.6 s; a zero duration pins it at the start.
@@ -112,7 +112,7 @@ public partial class FighterAnimator : Node
         // Clips other than attacks and kicks, or states with no positive duration, play at their
         // own speed.
         if (holdSec <= 0f) return 1f;
-        var clipLen = (float)_anim.GetAnimation(clip).Length;
+        var clipLen = _anim.GetAnimation(clip).Length;
         // Speed is clip length over the hold window, e.g. a 0.6 s kick clip over a 1.2 s kick runs
         // at 0.5; a zero-length clip falls back to normal speed.
         return clipLen > 0f ? clipLen / holdSec : 1f;

@@ -424,7 +424,7 @@ public partial class PromoCapture : Node
         player.Play(clip);
         // The phase is a fraction of the clip length. For example, 0.30 of a 1.2 s clip seeks to
         // 0.36 s. Phases outside 0..1 are clamped.
-        float len = (float)player.GetAnimation(clip).Length;
+        float len = player.GetAnimation(clip).Length;
         // With update set to true, Seek applies the pose immediately. Pause then holds that pose
         // for the frames that follow.
         player.Seek(Mathf.Clamp(phase, 0f, 1f) * len, true);
