@@ -288,8 +288,7 @@ public partial class PromoCapture : Node
         // top, MSAA on.
         var hero = await Render(3840, 1240, CastleWorldPath, DuelPair,
             new Vector3(7.5f, 1.9f, 0.0f), new Vector3(0f, 1.1f, 0f), 42f, true);
-        int heroScale = PixelLogo.ScaleFor(820, 240);
-        OverlayLogo(hero, heroScale, 0.16f);
+        OverlayLogo(hero, PixelLogo.ScaleFor(820, 240), 0.16f);
         Save(hero, "library_hero_3840x1240.png");
     }
 
