@@ -1,5 +1,4 @@
 using Godot;
-using SC = System.Collections.Generic;
 
 namespace Sword;
 
